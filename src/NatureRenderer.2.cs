@@ -355,11 +355,10 @@ namespace BrisaFen.Rendering.Nature
 			_grassRenderer?.Load(true);
 			_treeRenderer?.Load();
 
-			// Listeners run before _isInitialized becomes true, so calling Refresh or Load from
-			// these handlers throws.
+			// Set before the listeners run, so they may call Refresh or Load.
+			_isInitialized = true;
 			Initialized?.Invoke(this, this);
 			NatureRendererEnabled?.Invoke(this);
-			_isInitialized = true;
 		}
 
 

@@ -223,12 +223,11 @@ namespace BrisaFen.Rendering.Nature
 		[Obsolete("Use Load(TerrainRect) instead")]
 		public void PreloadTerrainData(TerrainRect[] rects = null)
 		{
-			// Only the first rect is used; with no rects the whole terrain from origin to size.x
-			// by size.z is loaded. An empty array throws on rects[0].
-			var rect = rects != null ? rects[0] : new TerrainRect(0f, 0f, TerrainData.size.x, TerrainData.size.z);
+			// Each rect is loaded; with no rects the whole terrain from origin to size.x by size.z.
+			var rectsToLoad = rects ?? new[] { new TerrainRect(0f, 0f, TerrainData.size.x, TerrainData.size.z) };
 			// Loads synchronously and keeps the cells for at least 300 frames. Load throws if the
 			// renderer is not initialized.
-			Load(rect, 300, false);
+			foreach( var rect in rectsToLoad) Load(rect, 300, false);
 		}
 		#endregion Deprecated
 	}

@@ -36,7 +36,7 @@ namespace BrisaFen.Rendering.Nature
         public static ValidationMessage Warning(string message, Object context = null)
             => new ValidationMessage(ValidationMessageType.Warning, message + (context != null ? $" ({context})" : ""));
         public static ValidationMessage Info(string message, Object context = null)
-            => new ValidationMessage(ValidationMessageType.Information, message + (context != null ? $" ({context})" : ""));
+            => new ValidationMessage(ValidationMessageType.Info, message + (context != null ? $" ({context})" : ""));
 
         public ValidationMessage(ValidationMessageType type, string message)
         {

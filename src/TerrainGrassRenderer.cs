@@ -331,13 +331,15 @@ namespace BrisaFen.Rendering.Nature
 					// Remove & Recreate if current prototype doesn't match
 					if (prototype != current)
 					{
-						RendererPool.RemoveObject(_grass[i], GetHashCode(), false);
+						RendererPool.RemoveObject(_grass[i], _terrain.GetHashCode(), false);
 
 						// A null prototype drops both the render object and its streamer, turning
-						// the slot into a dummy.
+						// the slot into a dummy. A new prototype takes the streamer over.
 						if (prototype != null)
 						{
-							_grass[i] = RendererPool.RegisterObject(prototype, GetSettingsOrDefault(prototype), GetHashCode());
+							RendererPool.RemoveStreamer(_grass[i], _streamers[i]);
+							_grass[i] = RendererPool.RegisterObject(prototype, GetSettingsOrDefault(prototype), _terrain.GetHashCode());
+							RendererPool.RegisterStreamer(_grass[i], _streamers[i]);
 						}
 						else
 						{

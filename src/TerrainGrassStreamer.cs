@@ -111,8 +111,8 @@ namespace BrisaFen.Rendering.Nature
 
         /// <summary>
         /// Marks every cell that overlaps rect as kept for keepInMemoryDuration Update calls. Cells
-        /// without a buffer are only queued when async is set, and then with their index as the
-        /// sort key.
+        /// without a buffer are loaded at once, or queued with their index as the sort key when
+        /// async is set.
         /// </summary>
         public void LoadCells(in TerrainRect rect, int keepInMemoryDuration, bool async)
         {
@@ -127,6 +127,8 @@ namespace BrisaFen.Rendering.Nature
                     {
                         if (async)
                             LoadCellAsync(i, i + 1);
+                        else
+                            LoadCell(i, ref cell);
                     }
                     else
                     {

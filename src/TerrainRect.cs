@@ -20,8 +20,8 @@ namespace BrisaFen.Rendering.Nature
         public float XMin { get => X; set => X = value; }
         public float YMin { get => Y; set => Y = value; }
         /// <summary>
-        /// Setting XMax or YMax changes only the size, so in Clamp the min values must be set
-        /// before the max values.
+        /// Setting XMax or YMax changes only the size, so in Clamp the max edges are read before
+        /// the min values are set.
         /// </summary>
         public float XMax { get => X + Width; set => Width = value - X; }
         public float YMax { get => Y + Height; set => Height = value - Y; }
@@ -36,10 +36,11 @@ namespace BrisaFen.Rendering.Nature
 
         public void Clamp(TerrainData terrainData)
         {
+            float xMax = XMax, yMax = YMax;
             X = Mathf.Clamp(X, 0, terrainData.size.x);
             Y = Mathf.Clamp(Y, 0, terrainData.size.z);
-            XMax = Mathf.Clamp(XMax, 0, terrainData.size.x);
-            YMax = Mathf.Clamp(YMax, 0, terrainData.size.z);
+            XMax = Mathf.Clamp(xMax, 0, terrainData.size.x);
+            YMax = Mathf.Clamp(yMax, 0, terrainData.size.z);
         }
 
         public bool Contains(float x, float y)

@@ -203,10 +203,12 @@ namespace BrisaFen.Rendering.Nature
                 // the new prefab registered in its place.
                 if (go != RendererPool.GetObject(_trees[i]))
                 {
-                    RendererPool.RemoveObject(_trees[i], GetHashCode(), false);
+                    RendererPool.RemoveObject(_trees[i], _terrain.GetHashCode(), false);
                     if (go != null)
                     {
-                        _trees[i] = RendererPool.RegisterObject(go, GetSettingsOrDefault(go), GetHashCode());
+                        RendererPool.RemoveStreamer(_trees[i], _streamers[i]);
+                        _trees[i] = RendererPool.RegisterObject(go, GetSettingsOrDefault(go), _terrain.GetHashCode());
+                        RendererPool.RegisterStreamer(_trees[i], _streamers[i]);
                     }
                     else
                     {
