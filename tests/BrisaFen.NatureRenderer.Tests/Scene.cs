@@ -41,6 +41,7 @@ namespace BrisaFen.Rendering.Nature.Tests
 			Graphics.RecordedDraws.Clear();
 			NatureRenderer.SetFloatingOrigin(0, 0);
 			CameraRenderer.ReflectionProbeSettings = null;
+			((System.Collections.IList)typeof(RendererPool).GetField("_objects", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
 			typeof(NatureRenderer).GetField("_printedDebugInfo", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
 			if (NatureRendererGlobalSettings.Instance != null)
 			{
