@@ -71,13 +71,8 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public int width { get; }
-        public int height { get; }
-
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
         }
     }
 
@@ -95,12 +90,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material[] sharedMaterials { get; set; } = new Material[0];
-
-        public Material sharedMaterial
-        {
-            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
-            set => sharedMaterials = new[] { value };
-        }
     }
 
     public class MeshRenderer : Renderer

@@ -159,15 +159,6 @@ namespace UnityEngine
         /// <summary>
         /// Heights are 0 to 1 of size.y, indexed [y, x].
         /// </summary>
-        public float[,] GetHeights(int xBase, int yBase, int width, int height)
-        {
-            var result = new float[height, width];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                    result[y, x] = _heights[yBase + y, xBase + x];
-            return result;
-        }
-
         public void SetHeights(int xBase, int yBase, float[,] heights)
         {
             for (int y = 0; y < heights.GetLength(0); y++)
