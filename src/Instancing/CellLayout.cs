@@ -39,12 +39,13 @@ namespace BrisaFen.Rendering.Instancing
 		}
 
 		/// <summary>
-		/// Puts every cell's height range back to the world bounds'.
+		/// Puts every cell's height range back to the terrain's, from 0 to its height: local to the
+		/// terrain, as the cells' x and z are.
 		/// </summary>
 		public void OverwriteCellHeightBounds()
 		{
 			for (int i = 0; i < CellCount; i++)
-				SetCellHeightBounds(i, _worldBounds.min.y, _worldBounds.max.y);
+				SetCellHeightBounds(i, 0f, _worldBounds.size.y);
 		}
 
 		/// <summary>

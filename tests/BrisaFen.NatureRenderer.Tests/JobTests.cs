@@ -102,11 +102,15 @@ namespace BrisaFen.Rendering.Nature.Tests
 		public void TerrainChanges_ReloadAtTheNextLateUpdate_OrRestartWhenTheSizeChanges()
 		{
 			using var scene = new Scene();
+			// A terrain above 0, and its camera with it.
+			scene.TerrainObject.transform.position = new Vector3(0, 200, 0);
+			scene.Camera.transform.position += new Vector3(0, 200, 0);
 			scene.AddGrass(scene.Prefab("Grass"), 1, Scene.AreaA);
 			scene.SetTrees(new[] { scene.Prefab("Oak") }, (0, 32, 20));
 			var renderer = scene.AddRenderer();
 			scene.Frame();
-			Assert.Equal(0f, scene.Draws.First(d => d.Mesh.name == "Grass").WorldBounds.center.y, 3);
+			Assert.Equal(200f, scene.Draws.First(d => d.Mesh.name == "Grass").WorldBounds.center.y, 3);
+			Assert.Equal(1, scene.Drawn("Oak"));
 
 			var raised = new float[65, 65];
 			for (int z = 0; z < 65; z++)
@@ -115,7 +119,7 @@ namespace BrisaFen.Rendering.Nature.Tests
 			scene.Data.SetHeights(0, 0, raised);
 			scene.Data.treeInstances = scene.Data.treeInstances.Append(new TreeInstance { position = new Vector3(0.5f, 0, 0.4f) }).ToArray();
 			scene.Frame();
-			Assert.Equal(5f, scene.Draws.First(d => d.Mesh.name == "Grass").WorldBounds.center.y, 3);
+			Assert.Equal(205f, scene.Draws.First(d => d.Mesh.name == "Grass").WorldBounds.center.y, 3);
 			Assert.Equal(2, scene.Drawn("Oak"));
 
 			renderer.AutoRefreshTerrainAtRuntime = false;
