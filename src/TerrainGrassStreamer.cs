@@ -344,7 +344,8 @@ namespace BrisaFen.Rendering.Nature
             cell.InstanceCount = (uint)instanceCount;
 
             //update cache cell height bounds
-            CellLayout.SetCellHeightBounds(cellIndex, minY, maxY);
+            if (instanceCount > 0)
+                CellLayout.SetCellHeightBounds(cellIndex, minY, maxY);
 
             if (Buffers[cellIndex] != null && Buffers[cellIndex] != _emptyBuffer)
                 Buffers[cellIndex].Dispose();

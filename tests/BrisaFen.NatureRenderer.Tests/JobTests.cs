@@ -20,13 +20,17 @@ namespace BrisaFen.Rendering.Nature.Tests
 			scene.AddGrass(scene.Prefab("Grass"), 3, Scene.AreaA);
 			scene.AddGrass(null, 3, Scene.AreaA);
 			scene.AddGrass(scene.Prefab("Fern", false), 3, Scene.AreaA);
+			// Painted in the next cell only: its empty load of cell 0 must not cull Grass there.
+			scene.AddGrass(scene.Prefab("Clover"), 1, Scene.AreaB);
 			scene.AddRenderer();
 
 			scene.Frame();
+			scene.Frame();
 
 			Assert.Equal(8 * 8 * 3, scene.Drawn("Grass"));
+			Assert.Equal(8 * 8, scene.Drawn("Clover"));
 			Assert.Equal(0, scene.Drawn("Fern"));
-			Assert.All(scene.Draws, d => Assert.Equal("Grass", d.Mesh.name));
+			Assert.All(scene.Draws, d => Assert.Contains(d.Mesh.name, new[] { "Grass", "Clover" }));
 		}
 
 		[Fact]
