@@ -201,6 +201,26 @@ namespace BrisaFen.Rendering.Nature
 			var offset = new Vector3((float)x, 0f, (float)z);
 			Rendering.Instancing.RendererPool.SetFloatingOrigin(ref offset);
 		}
+
+
+
+		/// <summary>
+		/// The camera that determines cell visibility for the terrain's streamers: its renderer's
+		/// PriorityCamera, else in edit mode its EditorReferenceCamera, else the rendering camera.
+		/// The culling settings are made anew when it is another camera.
+		/// </summary>
+		internal static Camera GetReferenceCamera( Terrain terrain, Camera camera, ref CullingSettings cullingSettings)
+		{
+			var renderer = terrain.GetComponent<NatureRenderer>();
+			if( renderer == null) return camera;
+
+			var referenceCamera = renderer.PriorityCamera;
+			if( referenceCamera == null && Application.isPlaying == false) referenceCamera = renderer.EditorReferenceCamera;
+			if( referenceCamera == null || referenceCamera == camera) return camera;
+
+			cullingSettings = new CullingSettings(referenceCamera);
+			return referenceCamera;
+		}
 		#endregion Static
 
 

@@ -201,6 +201,7 @@ namespace BrisaFen.Rendering.Nature
 
             UpdateLoadCellsAsync(ref _globalStreamingBudget);
 
+            camera = NatureRenderer.GetReferenceCamera(_terrain, camera, ref cullingSettings);
             base.GetBuffersForCellsInRange(camera, frameId, range, cullingSettings, buffers);
 
             int numCells = Cells.Length;

@@ -21,6 +21,7 @@ namespace BrisaFen.Rendering.Nature
             if (!_terrain.editorRenderFlags.HasFlag(TerrainRenderFlags.trees))
                 return;
 
+            camera = NatureRenderer.GetReferenceCamera(_terrain, camera, ref cullingSettings);
             base.GetBuffersForCellsInRange(camera, frameId, range, cullingSettings, buffers);
         }
     }

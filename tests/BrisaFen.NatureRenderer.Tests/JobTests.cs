@@ -291,6 +291,37 @@ namespace BrisaFen.Rendering.Nature.Tests
 		}
 
 		[Fact]
+		public void ReferenceCameras_DecideTheCellsThatTheRenderingCameraDraws()
+		{
+			using var scene = new Scene();
+			var grass = scene.Prefab("Grass");
+			grass.AddComponent<NatureRendererObjectSettings>().DensityInDistance = 1;
+			scene.AddGrass(grass, 1, Scene.AreaA);
+			scene.SetTrees(new[] { scene.Prefab("Oak") }, (0, 32, 12));
+			var renderer = scene.AddRenderer();
+			var map = scene.Create("Map").AddComponent<Camera>();
+			map.transform.position = new Vector3(32, 1, -30);
+			map.transform.rotation = Quaternion.Euler(0, 180, 0);
+			renderer.EditorReferenceCamera = scene.Camera;
+			scene.LateUpdate();
+
+			renderer.PriorityCamera = scene.Camera;
+			map.Render();
+			Assert.Equal((64, 1), (scene.Drawn("Grass"), scene.Drawn("Oak")));
+			Assert.All(scene.Draws, d => Assert.Same(map, d.Camera));
+
+			// In play mode the editor reference camera is not used.
+			renderer.PriorityCamera = null;
+			scene.Draws.Clear();
+			map.Render();
+			Assert.Empty(scene.Draws);
+
+			Application.isPlaying = false;
+			map.Render();
+			Assert.Equal((64, 1), (scene.Drawn("Grass"), scene.Drawn("Oak")));
+		}
+
+		[Fact]
 		public void FloatingOrigin_MovesWhatIsDrawn_AndReachesTheWindAndTheRuntime()
 		{
 			using var scene = new Scene();
