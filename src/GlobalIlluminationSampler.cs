@@ -42,7 +42,7 @@ namespace BrisaFen.Rendering.Nature {
                 material.SetTexture("_TerrainShadowMask", null);
                 // Identity scale with zero offset so shaders sampling without the keyword still
                 // get a harmless transform.
-                material.SetVector("_TerrainLightmapScaleOffset", new Vector4(0.0f, 0.0f, 1.0f, 1.0f));
+                material.SetVector("_TerrainLightmapScaleOffset", new Vector4(1.0f, 1.0f, 0.0f, 0.0f));
             }
         }
         void Disable() {

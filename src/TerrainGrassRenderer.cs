@@ -102,7 +102,12 @@ namespace BrisaFen.Rendering.Nature
 		/// </summary>
 		public void OnTerrainChanged(TerrainChangedFlags flags)
 		{
-			if (flags.HasFlag(TerrainChangedFlags.DelayedHeightmapUpdate))
+			if (flags.HasFlag(TerrainChangedFlags.FlushEverythingImmediately))
+			{
+				_isDirty = true;
+				_flush = true;
+			}
+			else if (flags.HasFlag(TerrainChangedFlags.DelayedHeightmapUpdate))
 				_isDirty = true;
 			else if (flags.HasFlag(TerrainChangedFlags.Heightmap))
 				_isDirty = true;
@@ -114,11 +119,6 @@ namespace BrisaFen.Rendering.Nature
 				_isDirty = true;
 			else if (flags.HasFlag(TerrainChangedFlags.RemoveDirtyDetailsImmediately))
 				_isDirty = true;
-			else if (flags.HasFlag(TerrainChangedFlags.FlushEverythingImmediately))
-			{
-				_isDirty = true;
-				_flush = true;
-			}
 		}
 
 		public void SetOrigin(in Vector3 origin)

@@ -98,7 +98,7 @@ namespace BrisaFen.Rendering.Nature
 				}
 
 				// Additional rotation by terran detail rotation
-				AngleAxis(xform.rotationY * 57.29578f, Double3.Up, ref axisYRotation);
+				AngleAxis(xform.rotationY, Double3.Up, ref axisYRotation);
 				// The yaw is applied first, about the local up axis, then the slope alignment
 				// tilts the result.
 				MultiplyQuaternions(newRotation, axisYRotation, ref finalRotation);

@@ -187,8 +187,8 @@ namespace BrisaFen.Rendering.Nature
             if (!_terrain.editorRenderFlags.HasFlag(TerrainRenderFlags.details))
                 return;
 
-            // A density change alters how many instances every cell spawns, so all in-range cells
-            // are dropped and rebuilt.
+            // A density change alters how many instances every cell spawns, so all in-range
+            // and loaded cells are dropped and rebuilt.
             if (_terrain.detailObjectDensity != _cachedDetailDensity)
             {
                 _cachedDetailDensity = _terrain.detailObjectDensity;
@@ -294,7 +294,7 @@ namespace BrisaFen.Rendering.Nature
         {
             int numCells = Cells.Length;
             for (int i = 0; i < numCells; i++)
-                if (Cells[i].InRange)
+                if (Cells[i].InRange || Buffers[i] != null)
                 {
                     Cells[i].InRange = false;
                     UnloadCell(i, ref Cells[i]);

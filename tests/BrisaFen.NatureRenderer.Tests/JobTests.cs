@@ -214,6 +214,16 @@ namespace BrisaFen.Rendering.Nature.Tests
 			scene.Terrain.detailObjectDensity = 0.5f;
 			scene.Frame();
 			Assert.Equal(256, scene.Drawn("Grass"));
+
+			// Cells kept loaded out of view are rebuilt with the new density too.
+			scene.Camera.transform.position = new Vector3(32, 1, -1000);
+			scene.Frame();
+			Assert.Equal(0, scene.Drawn("Grass"));
+			scene.Terrain.detailObjectDensity = 1;
+			scene.Frame();
+			scene.Camera.transform.position = new Vector3(32, 1, 0);
+			scene.Frame();
+			Assert.Equal(512, scene.Drawn("Grass"));
 		}
 
 		[Fact]
@@ -378,7 +388,7 @@ namespace BrisaFen.Rendering.Nature.Tests
 			sampler.Apply(material);
 			Assert.False(material.IsKeywordEnabled("SAMPLE_TERRAIN_LIGHTMAP"));
 			Assert.Null(material.GetTexture("_TerrainLightmap"));
-			Assert.Equal(new Vector4(0, 0, 1, 1), material.GetVector("_TerrainLightmapScaleOffset"));
+			Assert.Equal(new Vector4(1, 1, 0, 0), material.GetVector("_TerrainLightmapScaleOffset"));
 		}
 
 		[Fact]

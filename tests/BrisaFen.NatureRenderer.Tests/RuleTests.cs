@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrisaFen.Rendering.Instancing;
@@ -117,6 +118,7 @@ namespace BrisaFen.Rendering.Nature.Tests
 			scene.Data.SetHeights(0, 0, heights);
 			var normal = scene.Data.GetInterpolatedNormal(0.5f, 0.1f);
 			var instances = new InstanceMatrix[0];
+			var xforms = scene.Data.ComputeDetailInstanceTransforms(3, 0, 0, 1f, out _);
 
 			int count = new TerrainGrassSpawner(scene.Data).Spawn(3, 0, 0, 1f, ref instances, out var minY, out var maxY);
 
@@ -128,6 +130,8 @@ namespace BrisaFen.Rendering.Nature.Tests
 				var up = instance.Rotation * Vector3.up;
 				Assert.True((up - normal).magnitude < 1e-3f, $"{up} is not {normal}");
 			}
+			// The slope tilts about z, so the yaw in radians shows in the forward vector's z.
+			Assert.All(Enumerable.Range(0, count), i => Assert.Equal(Math.Cos(xforms[i].rotationY), (instances[i].Rotation * Vector3.forward).z, 3));
 		}
 
 		[Fact]
