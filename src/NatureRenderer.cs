@@ -404,8 +404,8 @@ namespace BrisaFen.Rendering.Nature
 				{
 					// Fallback budget and nearby loading used when no global settings asset
 					// exists.
-					TerrainGrassStreamer.SetStreamingBudget(1024);
-					TerrainGrassStreamer.SetForceLoadNearbyCells(true);
+					TerrainGrassStreamer.SetStreamingBudget(NatureRendererDefaultSettings.DefaultStreamingBudget);
+					TerrainGrassStreamer.SetForceLoadNearbyCells(NatureRendererDefaultSettings.DefaultForceLoadNearbyCells);
 				}
 
 				_grassRenderer?.LateUpdate();

@@ -420,14 +420,14 @@ namespace BrisaFen.Rendering.Nature
 						return new InstanceRenderSettings
 						{
 							Render = true,
-							DensityInDistance = 0.125f,
+							DensityInDistance = NatureRendererDefaultSettings.DefaultDetailDensityInDistance,
 							DensityInDistanceFalloff = NatureRendererDefaultSettings.DefaultDetailDensityInDistanceFalloff,
-							RenderDistance = 150f,
-							ShadowDistance = 50f,
+							RenderDistance = NatureRendererDefaultSettings.DefaultDetailRenderDistance,
+							ShadowDistance = NatureRendererDefaultSettings.DefaultDetailShadowDistance,
 							Shadows = true,
 							Supported = true,
 							PerObjectMotionVectors = true,
-							LodBias = 1.0f
+							LodBias = NatureRendererDefaultSettings.DefaultLodBias
 						};
 					}
 				}

@@ -27,8 +27,8 @@ namespace BrisaFen.Rendering.Nature
         /// Shared by every grass streamer: the number of instances that may be loaded from the
         /// queue in one frame.
         /// </summary>
-        private static int _globalStreamingBudget = 1024;
-        private static bool _globalNearbyCellLoading = true;
+        private static int _globalStreamingBudget = NatureRendererDefaultSettings.DefaultStreamingBudget;
+        private static bool _globalNearbyCellLoading = NatureRendererDefaultSettings.DefaultForceLoadNearbyCells;
 
         public static void SetStreamingBudget(int budget)
         {

@@ -94,7 +94,7 @@ namespace BrisaFen.Rendering.Nature
 
             // Every prototype's streamer shares this layout, which uses 256 by 256 cells over the
             // terrain bounds.
-            _cellLayout = new CellLayout(256, 256, _worldBounds);
+            _cellLayout = new CellLayout(NatureRendererDefaultSettings.DefaultTreeCellSize, NatureRendererDefaultSettings.DefaultTreeCellSize, _worldBounds);
 
             for (int i = 0; i < treePrototypes.Length; i++)
             {
@@ -115,7 +115,7 @@ namespace BrisaFen.Rendering.Nature
                 {
                     var id = RendererPool.RegisterObject(prefab, GetSettingsOrDefault(prefab), _terrain.GetHashCode());
                     var prototype = RendererPool.GetPrototype(id);
-                    var newStreamer = new TerrainTreeStreamer(prototype, _terrain, 256, _worldBounds, _cellLayout);
+                    var newStreamer = new TerrainTreeStreamer(prototype, _terrain, NatureRendererDefaultSettings.DefaultTreeCellSize, _worldBounds, _cellLayout);
                     RendererPool.RegisterStreamer(id, newStreamer);
                     _streamers.Add(newStreamer);
                     _trees.Add(id);
@@ -272,14 +272,14 @@ namespace BrisaFen.Rendering.Nature
                     return new InstanceRenderSettings()
                     {
                         Render = true,
-                        DensityInDistance = 1,
+                        DensityInDistance = NatureRendererDefaultSettings.DefaultTreeDensityInDistance,
                         DensityInDistanceFalloff = NatureRendererDefaultSettings.DefaultTreeDensityInDistanceFalloff,
-                        RenderDistance = 0,
-                        ShadowDistance = 0,
+                        RenderDistance = NatureRendererDefaultSettings.DefaultTreeRenderDistance,
+                        ShadowDistance = NatureRendererDefaultSettings.DefaultTreeShadowDistance,
                         Shadows = true,
                         Supported = true,
                         PerObjectMotionVectors = true,
-                        LodBias = 1
+                        LodBias = NatureRendererDefaultSettings.DefaultLodBias
                     };
                 }
             }
