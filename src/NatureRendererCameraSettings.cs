@@ -28,22 +28,22 @@ namespace BrisaFen.Rendering.Nature
 			{
 				// A disabled component overrides nothing, so every field below falls back to its
 				// default.
-				bool b = enabled;
+				bool enabled = this.enabled;
 
 				// Defaults when not overridden: supported, rendered, with shadows, density 1, LOD
 				// bias 1, zero falloff, and -1 for both distances, which leaves those distances to
 				// other settings.
 				return new Rendering.Instancing.InstanceRenderSettings
 				{
-					Supported = b && _overrideSupported ? _supported : true,
-					Render = b && _overrideRendering ? _render : true,
-					RenderDistance = b && _overrideRenderDistance ? _renderDistance : -1f,
-					ShadowDistance = b && _overrideShadowDistance ? _shadowDistance : -1f,
-					Shadows = b && _overrideRenderShadows ? _renderShadows : true,
-					DensityInDistance = b && _overrideDensityInDistance ? _densityInDistance : 1f,
-					DensityInDistanceFalloff = b && _overrideDensityInDistanceFalloff ? _densityInDistanceFalloff : Vector2.zero,
-					LodBias = b && _overrideLodBias ? _lodBias : 1f,
-					PerObjectMotionVectors = b && _overridePerObjectMotionVectors ? _perObjectMotionVectors : true
+					Supported = enabled && _overrideSupported ? _supported : true,
+					Render = enabled && _overrideRendering ? _render : true,
+					RenderDistance = enabled && _overrideRenderDistance ? _renderDistance : -1f,
+					ShadowDistance = enabled && _overrideShadowDistance ? _shadowDistance : -1f,
+					Shadows = enabled && _overrideRenderShadows ? _renderShadows : true,
+					DensityInDistance = enabled && _overrideDensityInDistance ? _densityInDistance : 1f,
+					DensityInDistanceFalloff = enabled && _overrideDensityInDistanceFalloff ? _densityInDistanceFalloff : Vector2.zero,
+					LodBias = enabled && _overrideLodBias ? _lodBias : 1f,
+					PerObjectMotionVectors = enabled && _overridePerObjectMotionVectors ? _perObjectMotionVectors : true
 				};
 			}
 		}

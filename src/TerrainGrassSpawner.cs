@@ -121,12 +121,11 @@ namespace BrisaFen.Rendering.Nature
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private void AngleAxis(double angle, in Double3 axis, ref Double4 quaternion)
 		{
-			// This value is sin of the half angle, not the half angle itself.
-			double halfAngle = Math.Sin(angle * 0.5);
+			double sinHalfAngle = Math.Sin(angle * 0.5);
 
-			quaternion.x = axis.x * halfAngle;
-			quaternion.y = axis.y * halfAngle;
-			quaternion.z = axis.z * halfAngle;
+			quaternion.x = axis.x * sinHalfAngle;
+			quaternion.y = axis.y * sinHalfAngle;
+			quaternion.z = axis.z * sinHalfAngle;
 			quaternion.w = Math.Cos(angle * 0.5);
 		}
 

@@ -224,9 +224,9 @@ namespace BrisaFen.Rendering.Nature
 
             // Radius squared of 0.75 of a cell on each axis. For 32 by 32 cells: 24² + 24² = 1152,
             // so cells whose centre is within about 34 units load at once.
-            double s = CellSizeX * 0.75;
-            double dsx = CellSizeZ * 0.75;
-            double cellBoundsHalfIntervalLength = s * s + dsx * dsx;
+            double nearbyX = CellSizeX * 0.75;
+            double nearbyZ = CellSizeZ * 0.75;
+            double nearbyDistanceSqr = nearbyX * nearbyX + nearbyZ * nearbyZ;
 
             //force load if we just edited a chunk.
             if (Application.isEditor && !Application.isPlaying)
@@ -236,7 +236,7 @@ namespace BrisaFen.Rendering.Nature
                     double dzlastedited = LastEditedPoint.Value.z - Origin.z - cell.CenterZ;
 
                     var distSqrLastEdited = dxlastedited * dxlastedited + dzlastedited * dzlastedited;
-                    if (distSqrLastEdited < cellBoundsHalfIntervalLength)
+                    if (distSqrLastEdited < nearbyDistanceSqr)
                     {
                         LoadCell(i, ref cell);
                         return;
@@ -244,7 +244,7 @@ namespace BrisaFen.Rendering.Nature
                 }
 
             //load directly when its quite close to the scene camera.
-            if (_globalNearbyCellLoading && distSqr < cellBoundsHalfIntervalLength)
+            if (_globalNearbyCellLoading && distSqr < nearbyDistanceSqr)
                 LoadCell(i, ref cell);
             else
                 LoadCellAsync(i, distSqr);

@@ -183,31 +183,31 @@ namespace BrisaFen.Rendering.Nature
 
         private void RebuildChangedPrototypes()
         {
-            var p = _terrainData.treePrototypes;
+            var prototypes = _terrainData.treePrototypes;
             // A prototype was added or removed, so the indices no longer line up and a full reload
             // is needed.
-            if (p.Length != _trees.Count)
+            if (prototypes.Length != _trees.Count)
             {
                 Load();
                 return;
             }
 
-            for (int i = 0; i < p.Length; i++)
+            for (int i = 0; i < prototypes.Length; i++)
             {
                 var id = _trees[i];
                 if (!id.IsValid)
                     continue;
 
-                var go = p[i].prefab;
+                var prefab = prototypes[i].prefab;
                 // The prefab was swapped in the terrain, so the old registration is released and
                 // the new prefab registered in its place.
-                if (go != RendererPool.GetObject(_trees[i]))
+                if (prefab != RendererPool.GetObject(_trees[i]))
                 {
                     RendererPool.RemoveObject(_trees[i], _terrain.GetHashCode(), false);
-                    if (go != null)
+                    if (prefab != null)
                     {
                         RendererPool.RemoveStreamer(_trees[i], _streamers[i]);
-                        _trees[i] = RendererPool.RegisterObject(go, GetSettingsOrDefault(go), _terrain.GetHashCode());
+                        _trees[i] = RendererPool.RegisterObject(prefab, GetSettingsOrDefault(prefab), _terrain.GetHashCode());
                         RendererPool.RegisterStreamer(_trees[i], _streamers[i]);
                     }
                     else
@@ -232,8 +232,8 @@ namespace BrisaFen.Rendering.Nature
                 }
 
                 //settings probably changed
-                if (go != null)
-                    RendererPool.SetObjectSettings(go, GetSettingsOrDefault(go));
+                if (prefab != null)
+                    RendererPool.SetObjectSettings(prefab, GetSettingsOrDefault(prefab));
             }
         }
 
