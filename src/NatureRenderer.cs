@@ -75,8 +75,8 @@ namespace BrisaFen.Rendering.Nature
 		#region Properties and Events
 		public static IEnumerable<NatureRenderer> Renderers => _renderers;
 
-		internal static event System.Action<NatureRenderer> NatureRendererEnabled;
-		internal static event System.Action<NatureRenderer> NatureRendererDisabled;
+		internal static event Action<NatureRenderer> NatureRendererEnabled;
+		internal static event Action<NatureRenderer> NatureRendererDisabled;
 		public event EventHandler<NatureRenderer> Initialized;
 		public event EventHandler<NatureRenderer> DrawGizmos;
 
@@ -180,7 +180,7 @@ namespace BrisaFen.Rendering.Nature
 			if( RuntimeEntryPoint.EntryPoint != null) RuntimeEntryPoint.EntryPoint.Resources?.SetFloatingOrigin(x, z);
 
 			var offset = new Vector3((float)x, 0f, (float)z);
-			Rendering.Instancing.RendererPool.SetFloatingOrigin(ref offset);
+			RendererPool.SetFloatingOrigin(ref offset);
 		}
 
 
@@ -336,7 +336,7 @@ namespace BrisaFen.Rendering.Nature
 
 			MemoryPool.Shared.Touch();
 			
-			var terrainData = GetTerrainData();
+			GetTerrainData();
 			// Must run before CacheTerrainSettings so the new patch size is cached and does not
 			// count as a later settings change.
 			if( _optimizePatchSize) if( TerrainData.detailResolutionPerPatch != _optimizedDetailResolutionPerPatch) TerrainUtility.SetDetailResolutionPerPatch(TerrainData, _optimizedDetailResolutionPerPatch);

@@ -2,7 +2,6 @@
 
 using System;
 using UnityEngine;
-using BrisaFen.Rendering;
 using BrisaFen.Rendering.Instancing;
 
 namespace BrisaFen.Rendering.Nature

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using BrisaFen.Rendering.Nature;
 using Object = UnityEngine.Object;
 
 namespace BrisaFen.Rendering.Nature

@@ -39,16 +39,12 @@ namespace BrisaFen.Rendering.Nature
 		/// </summary>
 		private static float CalculatePatchSizeX(TerrainData terrainData, int detailResolutionPerPatch)
 		{
-			float detailResolutionPerPatchFloat = detailResolutionPerPatch;
-			float detailResolutionFloat = terrainData.detailResolution;
-			return detailResolutionPerPatchFloat / detailResolutionFloat * terrainData.size.x;
+			return (float)detailResolutionPerPatch / terrainData.detailResolution * terrainData.size.x;
 		}
 
 		private static float CalculatePatchSizeZ(TerrainData terrainData, int detailResolutionPerPatch)
 		{
-			float detailResolutionPerPatchFloat = detailResolutionPerPatch;
-			float detailResolutionFloat = terrainData.detailResolution;
-			return detailResolutionPerPatchFloat / detailResolutionFloat * terrainData.size.z;
+			return (float)detailResolutionPerPatch / terrainData.detailResolution * terrainData.size.z;
 		}
 
 		public TerrainGrassRenderer(Terrain terrain)
@@ -345,8 +341,7 @@ namespace BrisaFen.Rendering.Nature
 						{
 							if (_streamers[i] != null)
 							{
-								var id = _grass[i];
-								RendererPool.RemoveStreamer(id, _streamers[i]);
+								RendererPool.RemoveStreamer(_grass[i], _streamers[i]);
 								_streamers[i].Dispose();
 								_streamers[i] = null;
 							}

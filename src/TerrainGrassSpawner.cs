@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using BrisaFen.Rendering.Nature;
 using BrisaFen.Rendering.Instancing;
 using UnityEngine;
 using UnityEngine.Profiling;

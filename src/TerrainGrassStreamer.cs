@@ -182,7 +182,7 @@ namespace BrisaFen.Rendering.Nature
             }
         }
 
-        public override void GetBuffersForCellsInRange(Camera camera, int frameId, double range, CullingSettings cullingSettings, System.Collections.Generic.List<InstanceBuffer> buffers)
+        public override void GetBuffersForCellsInRange(Camera camera, int frameId, double range, CullingSettings cullingSettings, List<InstanceBuffer> buffers)
         {
             if (!_terrain.editorRenderFlags.HasFlag(TerrainRenderFlags.details))
                 return;

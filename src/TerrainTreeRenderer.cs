@@ -54,7 +54,7 @@ namespace BrisaFen.Rendering.Nature
         public void Destroy()
         {
             Recycle();
-            Rendering.Instancing.Instancing.DisposeUnusedRenderers();
+            Instancing.Instancing.DisposeUnusedRenderers();
         }
 
         public void LateUpdate()
@@ -141,22 +141,22 @@ namespace BrisaFen.Rendering.Nature
 
                 // The positions are local to the terrain. The terrain's world position is applied
                 // later through Origin in SetOrigin.
-                var x = (instance.position.x) * terrainSize.x;
-                var y = (instance.position.y) * terrainSize.y;
-                var z = (instance.position.z) * terrainSize.z;
+                var x = instance.position.x * terrainSize.x;
+                var y = instance.position.y * terrainSize.y;
+                var z = instance.position.z * terrainSize.z;
                 var rotation = Quaternion.Euler(0, Mathf.Rad2Deg * instance.rotation, 0);
-                var matrix = new Rendering.Instancing.InstanceMatrix(x, y, z, ref rotation, instance.widthScale, instance.heightScale);
+                var matrix = new InstanceMatrix(x, y, z, ref rotation, instance.widthScale, instance.heightScale);
                 streamer.AddInstance(ref matrix, numInstances);
             }
 
-            foreach (Rendering.Instancing.InstanceStreamer streamer in this._streamers)
+            foreach (var streamer in _streamers)
             {
                 if (streamer == null)
                     continue;
                 streamer.Build();
             }
 
-            Rendering.Instancing.Instancing.DisposeUnusedRenderers();
+            Instancing.Instancing.DisposeUnusedRenderers();
         }
 
         private void Recycle()
@@ -174,7 +174,7 @@ namespace BrisaFen.Rendering.Nature
                     RendererPool.RemoveStreamer(_trees[i], _streamers[i]);
                     _streamers[i].Dispose();
                 }
-                Rendering.Instancing.Instancing.Destroy(_trees[i], _terrain);
+                Instancing.Instancing.Destroy(_trees[i], _terrain);
             }
 
             _trees.Clear();
@@ -194,8 +194,7 @@ namespace BrisaFen.Rendering.Nature
 
             for (int i = 0; i < prototypes.Length; i++)
             {
-                var id = _trees[i];
-                if (!id.IsValid)
+                if (!_trees[i].IsValid)
                     continue;
 
                 var prefab = prototypes[i].prefab;
@@ -225,9 +224,9 @@ namespace BrisaFen.Rendering.Nature
 
                 // The prefab's own content changed, so its renderers are rebuilt while the same id
                 // is kept.
-                if (Rendering.Instancing.Instancing.ContentHashChanged(_trees[i], true))
+                if (Instancing.Instancing.ContentHashChanged(_trees[i], true))
                 {
-                    Rendering.Instancing.Instancing.RebuildRenderersForObject(_trees[i]);
+                    Instancing.Instancing.RebuildRenderersForObject(_trees[i]);
                     continue;
                 }
 
